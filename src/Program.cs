@@ -15,6 +15,7 @@ static class Program
     // The site this was downloaded from, and the runtime it ships with.
     // TRAKR_SITE overrides the site for testing.
     static string Site = "https://www.apphost.example";
+    static string NodeDist = "https://nodejs.org/dist";   // TRAKR_NODE_DIST overrides it for testing
 
     // These are pinned on purpose. Trakr does not install whatever node.js.org says
     // today, it installs the one these digests were taken from.
@@ -38,6 +39,7 @@ static class Program
         Home = Environment.GetEnvironmentVariable("TRAKR_HOME")
                ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Trakr");
         Site = (Environment.GetEnvironmentVariable("TRAKR_SITE") ?? Site).TrimEnd('/');
+        NodeDist = (Environment.GetEnvironmentVariable("TRAKR_NODE_DIST") ?? NodeDist).TrimEnd('/');
         int p; if (int.TryParse(Environment.GetEnvironmentVariable("TRACKER_PORT"), out p)) Port = p;
 
         bool quiet = Array.IndexOf(args, "/quiet") >= 0;
@@ -136,7 +138,7 @@ static class Program
         Directory.CreateDirectory(Path.GetDirectoryName(Node));
         string tmp = Node + ".part";
         using (var wc = new System.Net.WebClient())
-            wc.DownloadFile("https://nodejs.org/dist/" + NodeVersion + "/win-" + arch + "/node.exe", tmp);
+            wc.DownloadFile(NodeDist + "/" + NodeVersion + "/win-" + arch + "/node.exe", tmp);
 
         string got = Sha256(tmp);
         if (got != expected)
