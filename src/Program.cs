@@ -210,7 +210,7 @@ static class Program
             });
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Check for updates", null, (o, e) => Update());
-            menu.Items.Add("Open my Trakr folder", null, (o, e) => Process.Start(App));
+            menu.Items.Add("Open my Trakr folder", null, (o, e) => Open(App));
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Quit Trakr", null, (o, e) => Application.Exit());
             tray.ContextMenuStrip = menu;
@@ -234,7 +234,7 @@ static class Program
 
     static Process Start(string flag, int port)
     {
-        var psi = new ProcessStartInfo(Node, ("src\\server.js " + flag).Trim())
+        var psi = new ProcessStartInfo(Node, ("src/server.js " + flag).Trim())
         {
             WorkingDirectory = App, UseShellExecute = false, CreateNoWindow = true,
         };
@@ -254,7 +254,14 @@ static class Program
         return false;
     }
 
-    static void Open(int port) { Process.Start("http://localhost:" + port); }
+    static void Open(int port) { Open("http://localhost:" + port); }
+
+    // Mono on Linux hands neither a link nor a folder to the desktop, so there it goes to xdg-open.
+    static void Open(string what)
+    {
+        if (Environment.OSVersion.Platform == PlatformID.Unix) Process.Start("xdg-open", "\"" + what + "\"");
+        else Process.Start(what);
+    }
 
     // ---------------------------------------------------------------- update
 
@@ -294,7 +301,7 @@ static class Program
             catch (Exception ex) { failed = ex; }
             f.BeginInvoke(new Action(() => f.Close()));
         }) { IsBackground = true }.Start();
-        Application.Run(f);
+        f.ShowDialog();
         if (failed != null) throw failed;
     }
 
