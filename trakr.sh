@@ -6,7 +6,7 @@
 set -e
 cd "$(dirname "$0")"
 screen="-screen 0 1024x768x24"
-tray="trayer --edge top --align right --widthtype pixel --width 24 --height 24"
+tray="trayer --edge top --align right --widthtype pixel --width 24 --height 24 2>/dev/null"
 if [ "$1" = test ]; then
   dotnet build src/Trakr.csproj
   exec xvfb-run -a -s "$screen" sh -c "$tray & dotnet test tests"
