@@ -95,7 +95,7 @@ static class Program
     static void GetApp()
     {
         string zip = Path.Combine(Home, "app.zip.part");
-        using (var wc = new System.Net.WebClient())
+        using (var wc = new WebClient())
             wc.DownloadFile(Site + "/download/trakr-desktop.zip", zip);
 
         string root = Path.GetFullPath(App) + Path.DirectorySeparatorChar;
@@ -137,7 +137,7 @@ static class Program
 
         Directory.CreateDirectory(Path.GetDirectoryName(Node));
         string tmp = Node + ".part";
-        using (var wc = new System.Net.WebClient())
+        using (var wc = new WebClient())
             wc.DownloadFile(NodeDist + "/" + NodeVersion + "/win-" + arch + "/node.exe", tmp);
 
         string got = Sha256(tmp);
